@@ -655,8 +655,8 @@ namespace plugins
 			XmlNodeList xmlDataHora = xd.GetElementsByTagName("DataHora");
 			XmlNodeList xmlListaMensagemRetorno = xd.GetElementsByTagName("ListaMensagemRetorno");
 			// When the reply has no DataHora, the current local time without offset is inserted
-			// after </Pedido>. This changes only the logged string, because the message handling
-			// below reads the document loaded before the insertion.
+			// after </Pedido>, in the logged string and in the answer; the message handling below
+			// reads the document loaded before the insertion.
 			if (xmlDataHora == null || xmlDataHora.Count == 0)
 			{
 				DateTime v = DateTime.Now;
@@ -664,6 +664,7 @@ namespace plugins
 				ret = ret.Replace("</Pedido>", "</Pedido>\n                <DataHora>" + formatDate + "</DataHora>");
 			}
 			Log.WriteLine("RESPOSTA\r\n" + ret);
+			resposta = ret;
 			bool erroSolicNaoRecebida = false;
 
 			if (xmlListaMensagemRetorno != null && xmlListaMensagemRetorno.Count > 0)
@@ -732,8 +733,6 @@ namespace plugins
 			if (erroSolicNaoRecebida)
 			{
 				Log.WriteLine("Montando cancelamento");
-				// If the reply has neither ListaMensagemRetorno nor E79, resposta is still null
-				// here, because only the credential check assigned it.
 				resposta = resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
 				"<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
 				MontaRetCancelamento(envio) +
