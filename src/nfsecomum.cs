@@ -58,6 +58,26 @@ namespace nfsecomum
 	public static class AssinadorXml
 	{
 		/// <summary>
+		/// Finds the referenced element by the given id attribute, whatever its value: the default
+		/// lookup refuses ids that are not XML names, such as the lot number.
+		/// </summary>
+		private class AssinaturaPorId : SignedXml
+		{
+			private readonly string atributoId;
+
+			public AssinaturaPorId(XmlDocument documento, string atributoId) : base(documento)
+			{
+				this.atributoId = atributoId;
+			}
+
+			public override XmlElement GetIdElement(XmlDocument documento, string id)
+			{
+				return documento.SelectNodes("//*[@" + atributoId + "]").Cast<XmlElement>()
+						.FirstOrDefault(elemento => elemento.GetAttribute(atributoId) == id);
+			}
+		}
+
+		/// <summary>
 		/// Enveloped XML-DSig (RSA-SHA1) of each element named tag. Without tagFilha the element is
 		/// signed and the Signature goes after it, in its parent; with tagFilha, only tag elements
 		/// that have such a child: the child is signed and the Signature goes into the tag element.
@@ -83,7 +103,7 @@ namespace nfsecomum
 				referencia.AddTransform(new XmlDsigEnvelopedSignatureTransform());
 				referencia.AddTransform(new XmlDsigC14NTransform());
 
-				SignedXml assinatura = new SignedXml(documento);
+				SignedXml assinatura = new AssinaturaPorId(documento, atributoId);
 				assinatura.SigningKey = certificado.PrivateKey;
 				assinatura.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 				assinatura.AddReference(referencia);

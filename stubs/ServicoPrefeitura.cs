@@ -26,6 +26,21 @@ namespace stubs
 			public bool Cancelada;
 		}
 
+		/// <summary>
+		/// Finds the referenced element by its Id attribute, also where the id is a number.
+		/// </summary>
+		private class Verificador : SignedXml
+		{
+			public Verificador(XmlDocument documento) : base(documento)
+			{
+			}
+
+			public override XmlElement GetIdElement(XmlDocument documento, string id)
+			{
+				return documento.SelectNodes("//*[@Id]").OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("Id") == id);
+			}
+		}
+
 		private readonly HttpListener ouvinte = new HttpListener();
 		private readonly XmlDocument prestadores = new XmlDocument();
 		private readonly List<Nota> notas = new List<Nota>();
@@ -84,12 +99,16 @@ namespace stubs
 		private string Responde(string operacao, XmlElement pedido)
 		{
 			string raiz = pedido.LocalName.Replace("Envio", "Resposta");
-			foreach (XmlElement assinatura in pedido.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl))
+			// The signatures are checked from the last one made back to the first, each on the document
+			// as it was when it was made: a checked signature is taken out before the one before it.
+			foreach (XmlElement assinatura in pedido.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)
+					.OfType<XmlElement>().Reverse().ToList())
 			{
-				SignedXml verificador = new SignedXml(pedido.OwnerDocument);
+				SignedXml verificador = new Verificador(pedido.OwnerDocument);
 				verificador.LoadXml(assinatura);
 				if (!verificador.CheckSignature())
 					return Resposta(raiz, Mensagem("S03", "Assinatura invalida", "Assine o documento com o certificado do prestador"));
+				assinatura.ParentNode.RemoveChild(assinatura);
 			}
 
 			string cnpj = Texto(pedido, "Cnpj");
