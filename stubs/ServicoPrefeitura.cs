@@ -131,7 +131,8 @@ namespace stubs
 					case "ConsultarLoteRps":
 						return Lista(raiz, "<Situacao>4</Situacao>", notas.Where(n => n.Cnpj == cnpj && n.Protocolo == Texto(pedido, "Protocolo")));
 					case "ConsultarNfsePorRps":
-						Nota nota = notas.FirstOrDefault(n => n.Rps == ChaveRps(cnpj, (XmlElement)pedido.GetElementsByTagName("IdentificacaoRps", NS)[0]));
+						string rps = ChaveRps(cnpj, pedido);
+						Nota nota = notas.FirstOrDefault(n => n.Rps == rps);
 						return Resposta(raiz, nota != null ? nota.Comp : Mensagem("S04", "RPS nao encontrado", "Verifique a identificacao do RPS"));
 					case "ConsultarNfseFaixa":
 						return Lista(raiz, "", notas.Where(n => n.Cnpj == cnpj && Digitos(n.Numero) >= Digitos(Texto(pedido, "NumeroNfseInicial"))
@@ -150,18 +151,19 @@ namespace stubs
 		{
 			List<XmlElement> declaracoes = pedido.GetElementsByTagName("InfDeclaracaoPrestacaoServico", NS).OfType<XmlElement>().ToList();
 			string cnpj = prestador["Cnpj"].InnerText;
-			foreach (XmlElement declaracao in declaracoes)
-				if (notas.Any(n => n.Rps == ChaveRps(cnpj, (XmlElement)declaracao.GetElementsByTagName("IdentificacaoRps", NS)[0])))
-					return Resposta(raiz, Mensagem("L19", "RPS ja informado", "Informe um RPS ainda nao enviado"));
+			List<string> chaves = declaracoes.Select(declaracao => ChaveRps(cnpj, declaracao)).ToList();
+			if (notas.Any(n => chaves.Contains(n.Rps)))
+				return Resposta(raiz, Mensagem("L19", "RPS ja informado", "Informe um RPS ainda nao enviado"));
 
 			string protocolo = (++protocolos).ToString("D10");
 			List<Nota> lote = new List<Nota>();
-			foreach (XmlElement declaracao in declaracoes)
+			for (int i = 0; i < declaracoes.Count; i++)
 			{
+				XmlElement declaracao = declaracoes[i];
 				Nota nota = new Nota();
 				nota.Cnpj = cnpj;
 				nota.Protocolo = protocolo;
-				nota.Rps = ChaveRps(cnpj, (XmlElement)declaracao.GetElementsByTagName("IdentificacaoRps", NS)[0]);
+				nota.Rps = chaves[i];
 				nota.Numero = (Texto(declaracao, "Producao") == "1" ? "P" : "T") + (++numeros).ToString("D7");
 				nota.Comp = CompNfse(nota.Numero, declaracao, prestador);
 				lote.Add(nota);
@@ -247,8 +249,12 @@ namespace stubs
 					"</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno></ListaMensagemRetorno>";
 		}
 
-		private static string ChaveRps(string cnpj, XmlElement identificacao)
+		/// <summary>
+		/// The prestador's CNPJ with the number, serie and tipo of the first IdentificacaoRps in the element.
+		/// </summary>
+		private static string ChaveRps(string cnpj, XmlElement elemento)
 		{
+			XmlElement identificacao = (XmlElement)elemento.GetElementsByTagName("IdentificacaoRps", NS)[0];
 			return cnpj + "|" + Texto(identificacao, "Numero") + "|" + Texto(identificacao, "Serie") + "|" + Texto(identificacao, "Tipo");
 		}
 
