@@ -1526,10 +1526,8 @@ namespace plugins
 				}
 
 				sD.IssRetido = sO.IssRetido;
-				// These two lines assign each property to itself, so the retention-responsible
-				// fields keep their defaults.
-				sD.ResponsavelRetencaoSpecified = sD.ResponsavelRetencaoSpecified;
-				sD.ResponsavelRetencao = sD.ResponsavelRetencao;
+				sD.ResponsavelRetencaoSpecified = sO.ResponsavelRetencao != 0;
+				sD.ResponsavelRetencao = sO.ResponsavelRetencao;
 				sD.ItemListaServico = sO.ItemListaServico;
 				sD.CodigoCnaeSpecified = sO.CodigoCnaeSpecified;
 				// Convert.ToInt32 turns a null CodigoCnae into 0 and throws on text that is not

@@ -44,14 +44,18 @@ namespace tests
 		[Fact]
 		public void EnviarLoteSincronoDevolveNfse()
 		{
+			BeltaroEnviarLoteRpsEnvio envio = Apoio.Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRpsSincrono.xml");
+			tcDadosServico servico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico;
+			servico.IssRetido = 1;
+			servico.ResponsavelRetencao = 1;
 			string resposta = null;
-			plugin.BeltaroEnviarLoteRpsSincrono(Apoio.Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRpsSincrono.xml"),
-					Apoio.Servico(), null, 1, 0, ref resposta);
+			plugin.BeltaroEnviarLoteRpsSincrono(envio, Apoio.Servico(), null, 1, 0, ref resposta);
 			Assert.Contains("<ConsultarLoteRpsResposta", resposta);
 			Assert.Contains("<Situacao>4</Situacao>", resposta);
 			Assert.Contains("<Numero>00000001</Numero>", resposta);
 			Assert.Contains("<Numero>00002</Numero>", resposta);
 			Assert.Contains("<Complemento>Sala 2</Complemento>", resposta);
+			Assert.Contains("<ResponsavelRetencao>1</ResponsavelRetencao>", resposta);
 		}
 
 		[Fact]
