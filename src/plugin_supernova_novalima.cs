@@ -2,6 +2,7 @@ using nfsetipos;
 using nfsecomum;
 using System;
 using System.IO;
+using System.Security;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Security.Cryptography.X509Certificates;
@@ -60,18 +61,20 @@ namespace plugins
 
 			// AJUSTA XML
 			xmlItaiatuba = xmlItaiatuba.Replace("<LoteRps Id=\"lote:", "<LoteRps Id=\"");
-			// The serializer emits InfDeclaracaoPrestacaoServico with no Id attribute; the
-			// signature call below references it by Id, so one is injected here using the lot
-			// number.
-			xmlItaiatuba = xmlItaiatuba.Replace("<InfDeclaracaoPrestacaoServico>", "<InfDeclaracaoPrestacaoServico Id=\"" +
-				enviarPrefeitura.LoteRps.NumeroLote + "\">");
-			// The match requires a leading space and uses only the first RPS of the request, so
-			// only the first Rps element of a lot gets its "rps:" prefix replaced. Its new Id is
-			// lot number followed by the zero-padded RPS number, for example lot 12 and RPS 00345
-			// give "1200345".
-			xmlItaiatuba = xmlItaiatuba.Replace(" <Rps Id=\"rps:" + envio.ComplementoRps[0].IdentificacaoRps.Numero,
-				"<Rps Id=\"" + enviarPrefeitura.LoteRps.NumeroLote +
-					enviarPrefeitura.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
+			for (int i = 0; i < enviarPrefeitura.LoteRps.ListaRps.Length; i++)
+			{
+				// The serializer emits InfDeclaracaoPrestacaoServico with no Id attribute; the
+				// signature call below references it by Id, so one is injected here for each RPS: the
+				// lot number, followed from the second RPS on by "-" and the RPS's position in the lot.
+				xmlItaiatuba = new Regex("<InfDeclaracaoPrestacaoServico>").Replace(xmlItaiatuba, "<InfDeclaracaoPrestacaoServico Id=\"" +
+					enviarPrefeitura.LoteRps.NumeroLote + (i == 0 ? "" : "-" + (i + 1)) + "\">", 1);
+				// The match requires a leading space. Each Rps element's "rps:" Id becomes the lot
+				// number followed by the zero-padded RPS number, for example lot 12 and RPS 00345
+				// give "1200345".
+				xmlItaiatuba = xmlItaiatuba.Replace(" <Rps Id=\"rps:" + envio.ComplementoRps[i].IdentificacaoRps.Numero + "\"",
+					"<Rps Id=\"" + enviarPrefeitura.LoteRps.NumeroLote +
+						enviarPrefeitura.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero + "\"");
+			}
 
 			Log.WriteLine("ENVIO alterado3\r\n" + OcultaCredenciais(xmlItaiatuba));
 			// LE O OBJETO E PASSA PARA XML COM ASSINATURA
@@ -99,7 +102,7 @@ namespace plugins
 			{
 				ws = new proxy.IssDigitalControllerService();
 				ws.Url = url;
-				if (url.StartsWith("https"))
+				if (url.StartsWith("https") && certificado != null)
 					ws.ClientCertificates.Add(certificado);
 				// Turning off Expect: 100-continue changes a process-wide setting, so it affects
 				// every other HTTP call in the same process as well.
@@ -178,10 +181,8 @@ namespace plugins
 								}
 							}
 
-							// The text values are concatenated without XML escaping, so a
-							// description containing "<" or "&" makes the resulting reply
-							// malformed.
-							mensagem += "<MensagemRetorno><Codigo>" + cod + "</Codigo><Mensagem>" + desc + "</Mensagem><Correcao>" + cor + "</Correcao></MensagemRetorno>";
+							mensagem += "<MensagemRetorno><Codigo>" + SecurityElement.Escape(cod) + "</Codigo><Mensagem>" + SecurityElement.Escape(desc) +
+								"</Mensagem><Correcao>" + SecurityElement.Escape(cor) + "</Correcao></MensagemRetorno>";
 						}
 					}
 					resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
@@ -265,7 +266,7 @@ namespace plugins
 			// CHAMA O SERVICO
 			proxy.IssDigitalControllerService ws = new proxy.IssDigitalControllerService();
 			ws.Url = url;
-			if (url.StartsWith("https"))
+			if (url.StartsWith("https") && certificado != null)
 				ws.ClientCertificates.Add(certificado);
 			System.Net.ServicePointManager.Expect100Continue = false;
 			string ret = "";
@@ -341,16 +342,16 @@ namespace plugins
 					// Mensagem text is also reused as the Correcao.
 					resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
 						"<ListaMensagemRetorno><MensagemRetorno>" +
-						"<Codigo>" + xmlCodigoEmissao[0].InnerText + "</Codigo>" +
-						"<Mensagem>" + xmlMensagemRetorno[0].InnerText + "</Mensagem>" +
-						"<Correcao>" + xmlMensagemRetorno[0].InnerText + "</Correcao>" +
+						"<Codigo>" + SecurityElement.Escape(xmlCodigoEmissao[0].InnerText) + "</Codigo>" +
+						"<Mensagem>" + SecurityElement.Escape(xmlMensagemRetorno[0].InnerText) + "</Mensagem>" +
+						"<Correcao>" + SecurityElement.Escape(xmlMensagemRetorno[0].InnerText) + "</Correcao>" +
 					"</MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 				}
 			} catch (Exception ex)
 			{
 				resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
 								"<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo>" +
-								"<Mensagem>" + ex.Message + "</Mensagem>" +
+								"<Mensagem>" + SecurityElement.Escape(ex.Message) + "</Mensagem>" +
 								"<Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>" +
 								"</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 			}
@@ -401,7 +402,7 @@ namespace plugins
 			// CHAMA O SERVICO
 			proxy.IssDigitalControllerService ws = new proxy.IssDigitalControllerService();
 			ws.Url = url;
-			if (url.StartsWith("https"))
+			if (url.StartsWith("https") && certificado != null)
 				ws.ClientCertificates.Add(certificado);
 			System.Net.ServicePointManager.Expect100Continue = false;
 			string ret = "";
@@ -467,9 +468,9 @@ namespace plugins
 				{
 					resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
 						"<ListaMensagemRetorno><MensagemRetorno>" +
-						"<Codigo>" + xmlCodigoEmissao[0].InnerText + "</Codigo>" +
-						"<Mensagem>" + xmlMensagemRetorno[0].InnerText + "</Mensagem>" +
-						"<Correcao>" + xmlMensagemRetorno[0].InnerText + "</Correcao>" +
+						"<Codigo>" + SecurityElement.Escape(xmlCodigoEmissao[0].InnerText) + "</Codigo>" +
+						"<Mensagem>" + SecurityElement.Escape(xmlMensagemRetorno[0].InnerText) + "</Mensagem>" +
+						"<Correcao>" + SecurityElement.Escape(xmlMensagemRetorno[0].InnerText) + "</Correcao>" +
 					"</MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
 				}
 			}
@@ -477,7 +478,7 @@ namespace plugins
 			{
 				resposta = "<ConsultarNfseRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
 								"<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo>" +
-								"<Mensagem>" + ex.Message + "</Mensagem>" +
+								"<Mensagem>" + SecurityElement.Escape(ex.Message) + "</Mensagem>" +
 								"<Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>" +
 								"</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
 			}
@@ -547,7 +548,7 @@ namespace plugins
 			// CHAMA O SERVICO
 			proxy.IssDigitalControllerService ws = new proxy.IssDigitalControllerService();
 			ws.Url = url;
-			if (url.StartsWith("https"))
+			if (url.StartsWith("https") && certificado != null)
 				ws.ClientCertificates.Add(certificado);
 			System.Net.ServicePointManager.Expect100Continue = false;
 			string ret = "";
@@ -630,7 +631,7 @@ namespace plugins
 			// CHAMA O SERVICO
 			proxy.IssDigitalControllerService ws = new proxy.IssDigitalControllerService();
 			ws.Url = url;
-			if (url.StartsWith("https"))
+			if (url.StartsWith("https") && certificado != null)
 				ws.ClientCertificates.Add(certificado);
 			System.Net.ServicePointManager.Expect100Continue = false;
 			string ret = "";
@@ -714,13 +715,13 @@ namespace plugins
 							men = cod + " - " + men;
 							cod = "LX1";
 							acao = "Encaminhar para a prefeitura a nota a ser cancelada devidamente assinada pelo respectivo Tomador da nota.";
-							mens = "<MensagemRetorno>\n<Codigo>" + cod + "</Codigo>\n<Mensagem>" + men + "</Mensagem>\n<Correcao>" + acao + "</Correcao>\n</MensagemRetorno>\n";
+							mens = "<MensagemRetorno>\n<Codigo>" + SecurityElement.Escape(cod) + "</Codigo>\n<Mensagem>" + SecurityElement.Escape(men) + "</Mensagem>\n<Correcao>" + acao + "</Correcao>\n</MensagemRetorno>\n";
 							resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaMensagemRetorno>\n" +
 							mens + "</ListaMensagemRetorno>\n</CancelarNfseResposta>";
 							return;
 						}
 
-						mens = mens + "<MensagemRetorno>\n<Codigo>" + cod + "</Codigo>\n<Mensagem>" + men + "</Mensagem>\n<Correcao>" + acao + "</Correcao>\n</MensagemRetorno>\n";
+						mens = mens + "<MensagemRetorno>\n<Codigo>" + SecurityElement.Escape(cod) + "</Codigo>\n<Mensagem>" + SecurityElement.Escape(men) + "</Mensagem>\n<Correcao>" + acao + "</Correcao>\n</MensagemRetorno>\n";
 
 					}
 				}
@@ -789,7 +790,7 @@ namespace plugins
 			// CHAMA O SERVICO
 			proxy.IssDigitalControllerService ws = new proxy.IssDigitalControllerService();
 			ws.Url = url;
-			if (url.StartsWith("https"))
+			if (url.StartsWith("https") && certificado != null)
 				ws.ClientCertificates.Add(certificado);
 			System.Net.ServicePointManager.Expect100Continue = false;
 			string ret = ws.RecepcionarLoteRpsSincrono(xmlItaiatuba);
@@ -1019,6 +1020,8 @@ namespace plugins
 							{
 								dt.Endereco.CodigoPais = codPais;
 							}
+							else
+								codPais = 1058;
 						}
 						////////////////////////////////////////////////////////////////////////
 						dt.Endereco.CodigoPais = codPais;
@@ -1448,8 +1451,8 @@ namespace plugins
 				nfseDest.EnderecoPrestadorServico = new nfsetipos.tcEndereco();
 				nfseDest.EnderecoPrestadorServico.Endereco = nfseOrig.PrestadorServico.Endereco.Endereco;
 				nfseDest.EnderecoPrestadorServico.Numero = nfseOrig.PrestadorServico.Endereco.Numero;
-				// Complemento is copied only when it is not empty; a null Complemento throws here.
-				if (!nfseOrig.PrestadorServico.Endereco.Complemento.Equals(""))
+				// Complemento is copied only when it is present and not empty.
+				if (!string.IsNullOrEmpty(nfseOrig.PrestadorServico.Endereco.Complemento))
 				{
 					nfseDest.EnderecoPrestadorServico.Complemento = nfseOrig.PrestadorServico.Endereco.Complemento;
 				}

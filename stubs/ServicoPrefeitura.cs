@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security;
+using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -27,7 +28,8 @@ namespace stubs
 		}
 
 		/// <summary>
-		/// Finds the referenced element by its Id attribute, also where the id is a number.
+		/// Finds the referenced element by its Id attribute, also where the id is a number; as
+		/// SignedXml's own lookup does, it refuses an id that several elements hold.
 		/// </summary>
 		private class Verificador : SignedXml
 		{
@@ -37,7 +39,10 @@ namespace stubs
 
 			public override XmlElement GetIdElement(XmlDocument documento, string id)
 			{
-				return documento.SelectNodes("//*[@Id]").OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("Id") == id);
+				List<XmlElement> elementos = documento.SelectNodes("//*[@Id]").OfType<XmlElement>().Where(e => e.GetAttribute("Id") == id).ToList();
+				if (elementos.Count > 1)
+					throw new CryptographicException("Malformed reference element.");
+				return elementos.FirstOrDefault();
 			}
 		}
 
@@ -106,7 +111,16 @@ namespace stubs
 			{
 				SignedXml verificador = new Verificador(pedido.OwnerDocument);
 				verificador.LoadXml(assinatura);
-				if (!verificador.CheckSignature())
+				bool valida;
+				try
+				{
+					valida = verificador.CheckSignature();
+				}
+				catch (CryptographicException)
+				{
+					valida = false;
+				}
+				if (!valida)
 					return Resposta(raiz, Mensagem("S03", "Assinatura invalida", "Assine o documento com o certificado do prestador"));
 				assinatura.ParentNode.RemoveChild(assinatura);
 			}

@@ -23,6 +23,18 @@ namespace tests
 			((IPluginSolucao)plugin).BeltaroEnviarLoteRps(Apoio.Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"),
 					Apoio.Servico(), certificado, ref resposta);
 			Assert.Contains("<Protocolo>0000000001</Protocolo>", resposta);
+
+			// A lot of two RPS, 1 and 10: each RPS is signed by an Id of its own.
+			BeltaroEnviarLoteRpsEnvio envio = Apoio.Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+			BeltaroEnviarLoteRpsEnvio outro = Apoio.Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+			tcInfRps rps = outro.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
+			rps.Id = "rps:10";
+			rps.IdentificacaoRps.Numero = outro.ComplementoRps[0].IdentificacaoRps.Numero = "10";
+			envio.EnviarLoteRpsEnvio.LoteRps.ListaRps = new[] { envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0], outro.EnviarLoteRpsEnvio.LoteRps.ListaRps[0] };
+			envio.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = 2;
+			envio.ComplementoRps = new[] { envio.ComplementoRps[0], outro.ComplementoRps[0] };
+			((IPluginSolucao)plugin).BeltaroEnviarLoteRps(envio, Apoio.Servico(), certificado, ref resposta);
+			Assert.Contains("<Protocolo>0000000001</Protocolo>", resposta);
 		}
 
 		[Fact]

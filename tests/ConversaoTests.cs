@@ -52,9 +52,11 @@ namespace tests
 			Assert.Equal(4, lote.Situacao);
 			ConfereNfse(((ConsultarLoteRpsRespostaListaNfse)lote.Item).CompNfse[0], "00000001");
 
-			ConsultarNfseRpsResposta rps = plugin.ConverteConsultarNfseRpsResposta(Le<nfse_supernova.ConsultarNfseRpsResposta>(
-					servico.ConsultarNfsePorRps(Xml(plugin.ConverteConsultarNfseRpsEnvio(Apoio.Amostra<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps.xml"))))));
+			string porRps = servico.ConsultarNfsePorRps(Xml(plugin.ConverteConsultarNfseRpsEnvio(Apoio.Amostra<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps.xml"))));
+			ConsultarNfseRpsResposta rps = plugin.ConverteConsultarNfseRpsResposta(Le<nfse_supernova.ConsultarNfseRpsResposta>(porRps));
 			ConfereNfse((tcCompNfse)rps.Item, "00000001");
+			rps = plugin.ConverteConsultarNfseRpsResposta(Le<nfse_supernova.ConsultarNfseRpsResposta>(porRps.Replace("<Complemento>Sala 2</Complemento>", "")));
+			Assert.Null(((tcCompNfse)rps.Item).Nfse.InfNfse.EnderecoPrestadorServico.Complemento);
 
 			ConsultarNfseFaixaResposta faixa = plugin.ConverteConsultarNfseResposta(Le<nfse_supernova.ConsultarNfseFaixaResposta>(
 					servico.ConsultarNfseFaixa(Xml(plugin.ConverteConsultarNfseEnvio(Apoio.Amostra<BeltaroConsultarNfseEnvio>("ConsultarNfse.xml"))))));

@@ -96,6 +96,10 @@ namespace tests
 			Assert.Contains("<Codigo>E99</Codigo>", resposta);
 			Assert.Contains("<Mensagem>Erro acesso a prefeitura</Mensagem>", resposta);
 
+			// An https address with no certificate is called without a client certificate.
+			plugin.BeltaroConsultarLoteRps(Apoio.Amostra<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps.xml"), "https" + url.Substring(4), null, ref resposta);
+			Assert.Contains("<Mensagem>Erro acesso a prefeitura</Mensagem>", resposta);
+
 			Assert.ThrowsAny<Exception>(() => plugin.BeltaroEnviarLoteRpsSincrono(
 					Apoio.Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRpsSincrono.xml"), url, null, 1, 0, ref resposta));
 		}
