@@ -56,30 +56,30 @@ namespace plugins
 			memoria.Read(dados, 0, (int)memoria.Length);
 
 			// transforma em textvo
-			string xmlItaiatuba = System.Text.Encoding.UTF8.GetString(dados);
-			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlItaiatuba));
+			string xmlEnvio = System.Text.Encoding.UTF8.GetString(dados);
+			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlEnvio));
 
 			// AJUSTA XML
-			xmlItaiatuba = xmlItaiatuba.Replace("<LoteRps Id=\"lote:", "<LoteRps Id=\"");
+			xmlEnvio = xmlEnvio.Replace("<LoteRps Id=\"lote:", "<LoteRps Id=\"");
 			for (int i = 0; i < enviarPrefeitura.LoteRps.ListaRps.Length; i++)
 			{
 				// The serializer emits InfDeclaracaoPrestacaoServico with no Id attribute; the
 				// signature call below references it by Id, so one is injected here for each RPS: the
 				// lot number, followed from the second RPS on by "-" and the RPS's position in the lot.
-				xmlItaiatuba = new Regex("<InfDeclaracaoPrestacaoServico>").Replace(xmlItaiatuba, "<InfDeclaracaoPrestacaoServico Id=\"" +
+				xmlEnvio = new Regex("<InfDeclaracaoPrestacaoServico>").Replace(xmlEnvio, "<InfDeclaracaoPrestacaoServico Id=\"" +
 					enviarPrefeitura.LoteRps.NumeroLote + (i == 0 ? "" : "-" + (i + 1)) + "\">", 1);
 				// The match requires a leading space. Each Rps element's "rps:" Id becomes the lot
 				// number followed by the zero-padded RPS number, for example lot 12 and RPS 00345
 				// give "1200345".
-				xmlItaiatuba = xmlItaiatuba.Replace(" <Rps Id=\"rps:" + envio.ComplementoRps[i].IdentificacaoRps.Numero + "\"",
+				xmlEnvio = xmlEnvio.Replace(" <Rps Id=\"rps:" + envio.ComplementoRps[i].IdentificacaoRps.Numero + "\"",
 					"<Rps Id=\"" + enviarPrefeitura.LoteRps.NumeroLote +
 						enviarPrefeitura.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero + "\"");
 			}
 
-			Log.WriteLine("ENVIO alterado3\r\n" + OcultaCredenciais(xmlItaiatuba));
+			Log.WriteLine("ENVIO alterado3\r\n" + OcultaCredenciais(xmlEnvio));
 			// LE O OBJETO E PASSA PARA XML COM ASSINATURA
 			XmlDocument xd = new XmlDocument();
-			xd.LoadXml(xmlItaiatuba);
+			xd.LoadXml(xmlEnvio);
 			if (certificado != null)
 			{
 				Log.WriteLine("certificado versao:" + certificado.Version);
@@ -89,8 +89,8 @@ namespace plugins
 				AssinadorXml.AssinaXML(certificado, "Rps", "Id", "InfDeclaracaoPrestacaoServico", ref xd);
 				AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref xd);
 			}
-			xmlItaiatuba = xd.OuterXml;
-			Log.WriteLine("ENVIO assinado\r\n" + OcultaCredenciais(xmlItaiatuba));
+			xmlEnvio = xd.OuterXml;
+			Log.WriteLine("ENVIO assinado\r\n" + OcultaCredenciais(xmlEnvio));
 			// Validation runs after signing so that the schema check sees the Signature elements
 			// that are actually sent.
 			ValidadorXml.ValidaXML(NAMESPACE, "nfse_supernova.xsd", xd);
@@ -107,7 +107,7 @@ namespace plugins
 				// Turning off Expect: 100-continue changes a process-wide setting, so it affects
 				// every other HTTP call in the same process as well.
 				System.Net.ServicePointManager.Expect100Continue = false;
-				ret = ws.RecepcionarLoteRps(xmlItaiatuba);
+				ret = ws.RecepcionarLoteRps(xmlEnvio);
 			}
 			catch
 			{
@@ -254,12 +254,12 @@ namespace plugins
 			memoria.Read(dados, 0, (int)memoria.Length);
 
 			// transforma em texto
-			string xmlPouso = System.Text.Encoding.UTF8.GetString(dados);
-			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlPouso));
+			string xmlConsulta = System.Text.Encoding.UTF8.GetString(dados);
+			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlConsulta));
 
 			// LE O OBJETO E PASSA PARA XML
 			XmlDocument xd = new XmlDocument();
-			xd.LoadXml(xmlPouso);
+			xd.LoadXml(xmlConsulta);
 
 			ValidadorXml.ValidaXML(NAMESPACE, "nfse_supernova.xsd", xd);
 
@@ -272,7 +272,7 @@ namespace plugins
 			string ret = "";
 			try
 			{
-				ret = ws.ConsultarLoteRps(xmlPouso);
+				ret = ws.ConsultarLoteRps(xmlConsulta);
 				Log.WriteLine("RESPOSTA\r\n" + ret);
 			}
 			catch
@@ -390,12 +390,12 @@ namespace plugins
 			memoria.Read(dados, 0, (int)memoria.Length);
 
 			// transforma em texto
-			string xmlPouso = System.Text.Encoding.UTF8.GetString(dados);
-			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlPouso));
+			string xmlConsulta = System.Text.Encoding.UTF8.GetString(dados);
+			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlConsulta));
 
 			// LE O OBJETO E PASSA PARA XML
 			XmlDocument xd = new XmlDocument();
-			xd.LoadXml(xmlPouso);
+			xd.LoadXml(xmlConsulta);
 
 			ValidadorXml.ValidaXML(NAMESPACE, "nfse_supernova.xsd", xd);
 
@@ -408,7 +408,7 @@ namespace plugins
 			string ret = "";
 			try
 			{
-				ret = ws.ConsultarNfsePorRps(xmlPouso);
+				ret = ws.ConsultarNfsePorRps(xmlConsulta);
 			}
 			catch
 			{
@@ -611,21 +611,21 @@ namespace plugins
 			memoria.Read(dados, 0, (int)memoria.Length);
 
 			// transforma em texto
-			string xmlItaiatuba = System.Text.Encoding.UTF8.GetString(dados);
-			Log.WriteLine("ENVIO convertido\r\n" + xmlItaiatuba);
+			string xmlEnvio = System.Text.Encoding.UTF8.GetString(dados);
+			Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
 
 			// LE O OBJETO E PASSA PARA XML COM ASSINATURA
 			XmlDocument xd = new XmlDocument();
-			xd.LoadXml(xmlItaiatuba);
+			xd.LoadXml(xmlEnvio);
 			if (certificado != null)
 			{
 				// Only InfPedidoCancelamento is signed. With no certificate, the request is sent
 				// unsigned.
 				AssinadorXml.AssinaXML(certificado, "InfPedidoCancelamento", "Id", null, ref xd);
-				xmlItaiatuba = xd.OuterXml;
+				xmlEnvio = xd.OuterXml;
 			}
 			// This log line writes the request without OcultaCredenciais.
-			Log.WriteLine("ENVIO assinado\r\n" + xmlItaiatuba);
+			Log.WriteLine("ENVIO assinado\r\n" + xmlEnvio);
 			ValidadorXml.ValidaXML(NAMESPACE, "nfse_supernova.xsd", xd);
 
 			// CHAMA O SERVICO
@@ -637,7 +637,7 @@ namespace plugins
 			string ret = "";
 			try
 			{
-				ret = ws.CancelarNfse(xmlItaiatuba);
+				ret = ws.CancelarNfse(xmlEnvio);
 			}
 			catch
 			{
@@ -772,19 +772,19 @@ namespace plugins
 			memoria.Read(dados, 0, (int)memoria.Length);
 			
 			// transforma em texto
-			string xmlItaiatuba = System.Text.Encoding.UTF8.GetString(dados).Replace("EnviarLoteRpsEnvio", "EnviarLoteRpsSincronoEnvio");
-			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlItaiatuba));
+			string xmlEnvio = System.Text.Encoding.UTF8.GetString(dados).Replace("EnviarLoteRpsEnvio", "EnviarLoteRpsSincronoEnvio");
+			Log.WriteLine("ENVIO convertido\r\n" + OcultaCredenciais(xmlEnvio));
 
 			// LE O OBJETO E PASSA PARA XML COM ASSINATURA
 			XmlDocument xd = new XmlDocument();
-			xd.LoadXml(xmlItaiatuba);
+			xd.LoadXml(xmlEnvio);
 			if (certificado != null)
 			{
 				AssinadorXml.AssinaXML(certificado, "Rps", "Id", "InfDeclaracaoPrestacaoServico", ref xd);
 				AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref xd);
 			}
-			xmlItaiatuba = xd.OuterXml;
-			Log.WriteLine("ENVIO assinado\r\n" + OcultaCredenciais(xmlItaiatuba));
+			xmlEnvio = xd.OuterXml;
+			Log.WriteLine("ENVIO assinado\r\n" + OcultaCredenciais(xmlEnvio));
 			ValidadorXml.ValidaXML(NAMESPACE, "nfse_supernova.xsd", xd);
 
 			// CHAMA O SERVICO
@@ -793,7 +793,7 @@ namespace plugins
 			if (url.StartsWith("https") && certificado != null)
 				ws.ClientCertificates.Add(certificado);
 			System.Net.ServicePointManager.Expect100Continue = false;
-			string ret = ws.RecepcionarLoteRpsSincrono(xmlItaiatuba);
+			string ret = ws.RecepcionarLoteRpsSincrono(xmlEnvio);
 			Log.WriteLine("RESPOSTA\r\n" + ret);
 
 			// When the RPS sits directly inside DeclaracaoPrestacaoServico, the missing
