@@ -542,7 +542,7 @@ namespace plugins
 			xmlNumeroNfseInicial.Item(0).InnerText = numeroNota;
 			xmlNumeroNfseFinal.Item(0).InnerText = numeroNota;
 
-			xmlConsulta = xd.OuterXml.ToString();
+			xmlConsulta = xd.OuterXml;
 			Log.WriteLine("ENVIO convertido2 com Tipo Ambiente no número da nota:\r\n" + OcultaCredenciais(xmlConsulta));
 
 			// CHAMA O SERVICO
@@ -571,7 +571,7 @@ namespace plugins
 			if (xmlNumero != null && xmlNumero.Count > 0)
 				xmlNumero.Item(0).InnerText = xmlNumero.Item(0).InnerText.Substring(1);
 
-			ret = xd.OuterXml.ToString();
+			ret = xd.OuterXml;
 			Log.WriteLine("RESPOSTA sem T\r\n" + ret);
 
 			// Converte a resposta para o padrao esperado
@@ -660,8 +660,7 @@ namespace plugins
 			// reads the document loaded before the insertion.
 			if (xmlDataHora == null || xmlDataHora.Count == 0)
 			{
-				DateTime v = DateTime.Now;
-				var formatDate = v.ToString("yyyy-MM-ddTHH:mm:ss");
+				var formatDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 				ret = ret.Replace("</Pedido>", "</Pedido>\n                <DataHora>" + formatDate + "</DataHora>");
 			}
 			Log.WriteLine("RESPOSTA\r\n" + ret);
@@ -734,7 +733,7 @@ namespace plugins
 			if (erroSolicNaoRecebida)
 			{
 				Log.WriteLine("Montando cancelamento");
-				resposta = resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
+				resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
 				"<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" +
 				MontaRetCancelamento(envio) +
 				"</CancelarNfseResposta>";
@@ -1484,7 +1483,7 @@ namespace plugins
 			infDest.Rps.IdentificacaoRps.Tipo = infOrig.Rps.IdentificacaoRps.Tipo;
 			infDest.Rps.DataEmissao = infOrig.Rps.DataEmissao;
 			// The RPS status is always reported as 1, whatever the service sent.
-			infDest.Rps.Status = (sbyte)1;
+			infDest.Rps.Status = 1;
 			infDest.Rps.RpsSubstituido = null;
 
 			infDest.Competencia = infOrig.Competencia;
@@ -1682,7 +1681,7 @@ namespace plugins
 				if (nlist[2] != null)
 				{
 					nlist[2].InnerText = "";
-					resp = xd.OuterXml.ToString();
+					resp = xd.OuterXml;
 					resp = resp.Replace("</IdentificacaoTomador><InscricaoMunicipal>", "</IdentificacaoTomador>");
 					resp = resp.Replace("</InscricaoMunicipal><RazaoSocial>", "<RazaoSocial>");
 				}
@@ -1752,14 +1751,11 @@ namespace plugins
 			string numeroNfse = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
 			string cnpjPrestadora = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 			string dataEmissao = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
-			string numNFSE = "";
 			// The number goes through retornaNumeroNfse, and the date is the local current time,
 			// since the service confirmed nothing.
-			numNFSE = Funcoes.FunGenericas.retornaNumeroNfse(numeroNfse);
+			string numNFSE = Funcoes.FunGenericas.retornaNumeroNfse(numeroNfse);
 
-			string retornoCancelamento;
-
-			retornoCancelamento = "<RetCancelamento>\n" +
+			return "<RetCancelamento>\n" +
 													" <NfseCancelamento versao=\"2.00\">\n" +
 													"  <Confirmacao>\n" +
 													"   <Pedido>\n" +
@@ -1783,7 +1779,6 @@ namespace plugins
 													"  </Confirmacao>\n" +
 													" </NfseCancelamento>\n" +
 													"</RetCancelamento>\n";
-			return retornoCancelamento;
 		}
 
 		public static string FormatDateTime(string originalString, string inputFormat)

@@ -9,7 +9,8 @@ using Xunit;
 namespace tests
 {
 	/// <summary>
-	/// Jobs 4, 5 and 6 against the stand-in service, after a lot was sent, and the cancel's branches.
+	/// The queries by RPS and by number and the cancel against the stand-in service, after a lot was
+	/// sent, and the cancel's branches.
 	/// </summary>
 	public class ConsultaCancelamentoTests
 	{

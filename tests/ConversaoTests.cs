@@ -6,7 +6,7 @@ using Xunit;
 namespace tests
 {
 	/// <summary>
-	/// Job 8: the public reply converters on the stand-in's replies, rewritten as the plug-in rewrites
+	/// The public reply converters on the stand-in's replies, rewritten as the plug-in rewrites
 	/// them, and the message-list rules.
 	/// </summary>
 	public class ConversaoTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace tests
 {
 	/// <summary>
-	/// Jobs 2, 3 and 7 against the stand-in service, and the checks they rest on.
+	/// The lot sends and the lot query against the stand-in service, and the checks they rest on.
 	/// </summary>
 	public class LoteTests
 	{
